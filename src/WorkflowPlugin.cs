@@ -73,8 +73,7 @@ namespace SelraNia.Plugins.Workflow
 				catch (Exception ex)
 				{
 					Log.GetLog().Error("HandleWorkflow failed for parent item " + parent.EntityID + " of item " + doc.EntityID, ex);
-					// Rethrowing with "throw ex" resets the stack trace to this line.
-					throw ex;
+					throw;
 				}
 			}
 
@@ -161,11 +160,16 @@ namespace SelraNia.Plugins.Workflow
 					//Reopen task
 					var thr = CommonSessionInfo.GetThreadSession();
 					// The reopen runs under a session built from parent.From, and the caller's
-					// session is put back afterwards. If ReopenTask throws, the swapped session
-					// stays on the thread because there is no finally here.
+					// session is put back afterwards, also when ReopenTask throws.
 					CommonSessionInfo.SetThreadSession(new CommonSessionInfo(parent.From, 1));
-					GlobalSettings.Logic.TaskLogic.ReopenTask(childDoc.EntityID, "", "", childDoc.MailOptionKey, childDoc.Recipients, false);
-					CommonSessionInfo.SetThreadSession(thr);
+					try
+					{
+						GlobalSettings.Logic.TaskLogic.ReopenTask(childDoc.EntityID, "", "", childDoc.MailOptionKey, childDoc.Recipients, false);
+					}
+					finally
+					{
+						CommonSessionInfo.SetThreadSession(thr);
+					}
 
 					if (lastTask != null || !IsParentItem(childDoc))
 						break;
@@ -252,10 +256,8 @@ namespace SelraNia.Plugins.Workflow
 			//Operate on the grandchildren
 			foreach (Doc grandChild in doc.ChildDocs)
 			{
-				// The loop returns false on the first grandchild that publishes nothing, and it
-				// also returns false after a full pass.
-				if (!HandleGrandchildren(grandChild, doc))
-					return false;
+				if (HandleGrandchildren(grandChild, doc))
+					return true;
 			}
 
 			return false;

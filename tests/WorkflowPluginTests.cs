@@ -108,5 +108,97 @@ namespace SelraNia.Plugins.Workflow.Tests
 			Assert.Equal(StatusEnum.Published, received.Status);
 			Assert.Equal(StatusEnum.Done, done.Status);
 		}
+
+		[Fact]
+		public void AnEarlierOpenTaskHoldsTheFlowBackButFinishedTasksAndNonTasksDoNot()
+		{
+			Load();
+			Doc held = Task(3, StatusEnum.Pooled);
+			Parent(FlowType.Linear, Task(1, StatusEnum.Published), Task(2, StatusEnum.Published), held);
+			Complete(2);
+			Assert.Equal(StatusEnum.Pooled, held.Status);
+
+			Doc folder = Task(11, StatusEnum.Published), next = Task(15, StatusEnum.Pooled);
+			folder.DocType = DocTypeEnum.Folder;
+			Parent(FlowType.Linear, folder, Task(12, StatusEnum.Closed), Task(13, StatusEnum.Done), Task(14, StatusEnum.Published), next);
+			Complete(14);
+			Assert.Equal(StatusEnum.Reopened, next.Status);
+		}
+
+		[Fact]
+		public void AReceivedTaskThatFollowsIsPublishedAndTheWalkStops()
+		{
+			Load();
+			Doc received = Task(2, StatusEnum.Received), afterReceived = Task(3, StatusEnum.Received);
+			Parent(FlowType.Linear, Task(1, StatusEnum.Published), received, afterReceived);
+
+			Complete(1);
+
+			Assert.Equal(StatusEnum.Published, received.Status);
+			Assert.Equal(StatusEnum.Received, afterReceived.Status);
+			Assert.Equal(User, CommonSessionInfo.GetThreadSession().AccountID);
+		}
+
+		[Fact]
+		public void ParentItemsLetTheirOwnChildrenFollow()
+		{
+			Load();
+			Doc pooledItem = Task(2, StatusEnum.Pooled, ParentItem), first = Task(3, StatusEnum.Pooled), second = Task(4, StatusEnum.Pooled);
+			Parent(FlowType.Linear, Task(1, StatusEnum.Published), pooledItem, first, second);
+			pooledItem.AddChild(first);
+			pooledItem.AddChild(second);
+			Complete(1);
+			Assert.Equal(StatusEnum.Reopened, pooledItem.Status);
+			Assert.Equal(StatusEnum.Reopened, first.Status);
+			Assert.Equal(StatusEnum.Pooled, second.Status);
+
+			Doc receivedItem = Task(12, StatusEnum.Received, ConcurrentParentItem), child1 = Task(13, StatusEnum.Received), child2 = Task(14, StatusEnum.Received), other = Task(15, StatusEnum.Received);
+			Parent(FlowType.Linear, Task(11, StatusEnum.Published), receivedItem, child1, child2, other);
+			receivedItem.AddChild(child1);
+			receivedItem.AddChild(child2);
+			Complete(11);
+			Assert.Equal(StatusEnum.Published, receivedItem.Status);
+			Assert.Equal(StatusEnum.Published, child1.Status);
+			Assert.Equal(StatusEnum.Published, child2.Status);
+			Assert.Equal(StatusEnum.Received, other.Status);
+		}
+
+		[Fact]
+		public void CompletionMovesUpThroughANestedParentItem()
+		{
+			Load();
+			Doc item = Task(1, StatusEnum.Done, ParentItem), next = Task(3, StatusEnum.Pooled);
+			item.AddChild(Task(2, StatusEnum.Published));
+			Parent(FlowType.Linear, item, next);
+
+			Complete(2);
+
+			Assert.Equal(StatusEnum.Reopened, next.Status);
+		}
+
+		[Fact]
+		public void AParentWithFlowNoneDoesNothing()
+		{
+			Load();
+			Doc pooled = Task(2, StatusEnum.Pooled);
+			Parent(FlowType.None, Task(1, StatusEnum.Published), pooled);
+
+			Complete(1);
+
+			Assert.Equal(StatusEnum.Pooled, pooled.Status);
+		}
+
+		[Fact]
+		public void HandleGrandchildrenLooksPastAGrandchildThatPublishesNothing()
+		{
+			Load();
+			Doc doc = Task(10, StatusEnum.Published), withReceived = Task(12, StatusEnum.Published), received = Task(13, StatusEnum.Received);
+			doc.AddChild(Task(11, StatusEnum.Done));
+			doc.AddChild(withReceived);
+			withReceived.AddChild(received);
+
+			Assert.True(plugin.HandleGrandchildren(doc, Parent(FlowType.None, doc)));
+			Assert.Equal(StatusEnum.Published, received.Status);
+		}
 	}
 }
