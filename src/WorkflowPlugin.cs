@@ -392,33 +392,38 @@ namespace SelraNia.Plugins.Workflow
 
 			var thrSession = CommonSessionInfo.GetThreadSession();
 			// Reopening and freezing run as parent.From; the caller's session is restored after
-			// CompleteTask.
+			// CompleteTask, also when a reopen or CompleteTask throws.
 			CommonSessionInfo.SetThreadSession(new CommonSessionInfo(parent.From, 1));
 
-			//Iterate parent to find dependant child tasks
-			foreach (Doc child in parent.ChildDocs)
+			try
 			{
-				//Is there any colleague with job not received or pooled
-				if (parent.GetChildOrdinal(child.EntityID) > jobOrdinal//
-					 && child.Status != StatusEnum.Received     //
-					 && child.Status != StatusEnum.Pooled)      //
+				//Iterate parent to find dependant child tasks
+				foreach (Doc child in parent.ChildDocs)
 				{
-					//Unhold job
-					if (child.Status == StatusEnum.Done || child.Status == StatusEnum.OnHold)
-						GlobalSettings.Logic.TaskLogic.ReopenTask(child.EntityID, "", "", child.MailOptionKey, child.Recipients, true);
+					//Is there any colleague with job not received or pooled
+					if (parent.GetChildOrdinal(child.EntityID) > jobOrdinal//
+						 && child.Status != StatusEnum.Received     //
+						 && child.Status != StatusEnum.Pooled)      //
+					{
+						//Unhold job
+						if (child.Status == StatusEnum.Done || child.Status == StatusEnum.OnHold)
+							GlobalSettings.Logic.TaskLogic.ReopenTask(child.EntityID, "", "", child.MailOptionKey, child.Recipients, true);
 
-					lstIDs.Add(child.EntityID);
-					// The same TaskComplete instance is added once per ID, so the two arrays stay
-					// the same length.
-					lstCom.Add(tc);
+						lstIDs.Add(child.EntityID);
+						// The same TaskComplete instance is added once per ID, so the two arrays stay
+						// the same length.
+						lstCom.Add(tc);
+					}
 				}
+
+				// This runs even when lstIDs is empty.
+				GlobalSettings.Logic.TaskLogic.CompleteTask(lstIDs.ToArray(), lstCom.ToArray(), false);
 			}
-
-			// This runs even when lstIDs is empty.
-			GlobalSettings.Logic.TaskLogic.CompleteTask(lstIDs.ToArray(), lstCom.ToArray(), false);
-
-			//Restore session
-			CommonSessionInfo.SetThreadSession(thrSession);
+			finally
+			{
+				//Restore session
+				CommonSessionInfo.SetThreadSession(thrSession);
+			}
 		}
 		#endregion
 	}

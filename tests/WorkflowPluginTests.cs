@@ -1,3 +1,4 @@
+using System;
 using SelraNia.Common;
 using SelraNia.Common.Config;
 using SelraNia.Common.Entities;
@@ -79,6 +80,12 @@ namespace SelraNia.Plugins.Workflow.Tests
 			Assert.Equal(StatusEnum.Reopened, next.Status);
 			Assert.Equal(StatusEnum.Pooled, afterNext.Status);
 			Assert.Equal(User, CommonSessionInfo.GetThreadSession().AccountID);
+
+			// A reopen that throws leaves the caller's session in place.
+			Parent(FlowType.Linear, Task(4, StatusEnum.Published), Task(5, StatusEnum.Pooled));
+			GlobalSettings.Logic.TaskLogic.OnAfterReopenTask += (sender, args) => throw new InvalidOperationException();
+			Assert.Throws<InvalidOperationException>(() => Complete(4));
+			Assert.Equal(User, CommonSessionInfo.GetThreadSession().AccountID);
 		}
 
 		[Fact]
@@ -94,6 +101,12 @@ namespace SelraNia.Plugins.Workflow.Tests
 			Assert.Equal(StatusEnum.Pooled, done.Status);
 			Assert.Equal(StatusEnum.Pooled, started.Status);
 			Assert.Equal(StatusEnum.Received, received.Status);
+
+			// A reopen of a following task that throws leaves the caller's session in place.
+			Parent(FlowType.Linear, Task(5, StatusEnum.Done), Task(6, StatusEnum.Done));
+			GlobalSettings.Logic.TaskLogic.OnAfterReopenTask += (sender, args) => throw new InvalidOperationException();
+			Assert.Throws<InvalidOperationException>(() => Reopen(5));
+			Assert.Equal(User, CommonSessionInfo.GetThreadSession().AccountID);
 		}
 
 		[Fact]
