@@ -315,12 +315,10 @@ namespace SelraNia.Plugins.Workflow
 		private void PublishChild(Doc child)
 		{
 			CommonSessionInfo prevSession = CommonSessionInfo.GetThreadSession();
-			// Despite its name, isCreator is true when the current account is not the creator, and
-			// only then is the session switched to the creator for the publish.
-			bool isCreator = prevSession.AccountID != child.CreatedBy;
+			bool publishOnBehalf = prevSession.AccountID != child.CreatedBy;
 
 			//Change session if publish on behalf
-			if (isCreator)
+			if (publishOnBehalf)
 				CommonSessionInfo.SetThreadSession(new CommonSessionInfo(child.CreatedBy));
 
 			try
@@ -330,7 +328,7 @@ namespace SelraNia.Plugins.Workflow
 			finally
 			{
 				//Restore session
-				if (isCreator)
+				if (publishOnBehalf)
 					CommonSessionInfo.SetThreadSession(prevSession);
 			}
 		}
