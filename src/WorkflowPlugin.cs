@@ -158,7 +158,7 @@ namespace SelraNia.Plugins.Workflow
 						break;
 
 					//Reopen task
-					var thr = CommonSessionInfo.GetThreadSession();
+					var thrSession = CommonSessionInfo.GetThreadSession();
 					// The reopen runs under a session built from parent.From, and the caller's
 					// session is put back afterwards, also when ReopenTask throws.
 					CommonSessionInfo.SetThreadSession(new CommonSessionInfo(parent.From, 1));
@@ -168,7 +168,7 @@ namespace SelraNia.Plugins.Workflow
 					}
 					finally
 					{
-						CommonSessionInfo.SetThreadSession(thr);
+						CommonSessionInfo.SetThreadSession(thrSession);
 					}
 
 					if (lastTask != null || !IsParentItem(childDoc))
